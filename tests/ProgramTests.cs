@@ -23,13 +23,14 @@ public class ProgramTests
 		Assert.Contains( "\"_simbridge._tcp.local.\": 4101", Run( "" ) );
 		string queried = Run( "/queryAll /localPort:51300,51301 _x._tcp.local." );
 		Assert.Contains( "\"_x._tcp.local.\": 4102", queried );
+		Assert.Contains( "\"127.0.0.1\"", queried );
 		Assert.DoesNotContain( "_simbridge", queried );
 		Assert.Equal( "[]", Run( "_none._tcp.local." ) );
 
-		// Another copy running for ten seconds gives no hosts.
+		// While another copy runs:
 		string copy = Path.Combine( Path.GetTempPath(), "lleap-zeroconf" );
 		File.Copy( "/bin/sleep", copy, true );
-		using Process other = Process.Start( copy, "12" );
+		using Process other = Process.Start( copy, "15" );
 		Assert.Equal( "[]", Run( "" ) );
 		other.Kill();
 	}
