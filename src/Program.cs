@@ -13,7 +13,7 @@ namespace lleap_zeroconf
 {
 	class Program
 	{
-		static int GetNumProcessses()
+		static int GetNumProcesses()
 		{
 			Process[] processObjects = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location));
 
@@ -33,13 +33,13 @@ namespace lleap_zeroconf
 			// means only this process remains.
 			while( ( DateTime.Now - started ) < new TimeSpan( 0, 0, 10 ) )
 			{
-				if( GetNumProcessses() <= 1 )
+				if( GetNumProcesses() <= 1 )
 					break;
 			}
 
 			// If other copies are still running after the wait, prints an empty JSON array so
 			// callers still get valid output.
-			if( GetNumProcessses() > 1 )
+			if( GetNumProcesses() > 1 )
 			{
 				Console.WriteLine( "[]" );
 				return;
